@@ -60,7 +60,7 @@ namespace MinoTia.RS.ServiceImplementation
                 string userId = String.Empty;
                 bool found = false;
 
-                AuthorizationContext ac = ServiceSecurityContext.Current.AuthorizationContext;
+                AuthorizationContext ac = OperationContext.Current.ServiceSecurityContext.AuthorizationContext;
 
                 foreach (ClaimSet claimSet in ac.ClaimSets)
                 {
@@ -114,7 +114,7 @@ namespace MinoTia.RS.ServiceImplementation
             {
                 XACMLAuthzDecisionQueryType req = new XACMLAuthzDecisionQueryType();
 
-                AuthorizationContext ac = ServiceSecurityContext.Current.AuthorizationContext;
+                AuthorizationContext ac = OperationContext.Current.ServiceSecurityContext.AuthorizationContext;
 
                 SubjectCollection subjects = new SubjectCollection();
                 foreach (ClaimSet claimSet in ac.ClaimSets)
