@@ -17,9 +17,9 @@ namespace Stubs
             var call = (XElement)XNode.ReadFrom(request.GetReaderAtBodyContents());
             string item = (string)call.Element(Ns + "Item");
             string folder = Path.Combine(Program.Root, "Reports") + item;
-            if (!item.StartsWith("/") || !Directory.Exists(folder))
+            if (!Directory.Exists(folder))
             {
-                return Message.CreateMessage(request.Version, MessageFault.CreateFault(FaultCode.CreateSenderFaultCode(null), "The item '" + item + "' cannot be found."), null);
+                return Message.CreateMessage(request.Version, MessageFault.CreateFault(new FaultCode("Client", "http://schemas.xmlsoap.org/soap/envelope/"), "The item '" + item + "' cannot be found."), null);
             }
             var items = new XElement(Ns + "CatalogItems");
             List(folder, item.TrimEnd('/'), (bool)call.Element(Ns + "Recursive"), items);

@@ -1,6 +1,7 @@
 // Sign-in stand-in: in the real deployment the caller's claims come with its sign-in token.
 // Here they come as SOAP headers in namespace urn:minotia:security:authorization (CurrentDomain,
-// SuperUser, PKs: a claim for each of a header's comma-separated values) and are set as the incoming message's ServiceSecurityContext.
+// SuperUser, PKs: a claim for each of a header's comma-separated values) and are set as the
+// incoming message's ServiceSecurityContext.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -71,6 +72,7 @@ namespace Stubs
         private class ClaimsContext : AuthorizationContext
         {
             private readonly ReadOnlyCollection<ClaimSet> _claimSets;
+            private readonly Dictionary<string, object> _properties = new Dictionary<string, object>();
 
             public ClaimsContext(ClaimSet claimSet)
             {
@@ -94,7 +96,7 @@ namespace Stubs
 
             public override IDictionary<string, object> Properties
             {
-                get { return new Dictionary<string, object>(); }
+                get { return _properties; }
             }
         }
     }

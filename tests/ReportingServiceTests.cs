@@ -84,6 +84,11 @@ namespace MinoTia.RS.Tests
             }
         }
 
+        private static object[] Fields(UPD credentials)
+        {
+            return new object[] { credentials.User, credentials.Password, credentials.Domain, credentials.HasDomain };
+        }
+
         private static IEnumerable<string> Paths(ReportsTree.Node node)
         {
             return (node.Lnk ?? new List<ReportsTree.Node>()).SelectMany(child => new[] { child.Path }.Concat(Paths(child)));
@@ -100,7 +105,7 @@ namespace MinoTia.RS.Tests
         {
             UPD credentials = Call(client => client.GetReportingServerCredentials());
 
-            Assert.Equal(new object[] { "reports", "secret", "HM3", true }, new object[] { credentials.User, credentials.Password, credentials.Domain, credentials.HasDomain });
+            Assert.Equal(new object[] { "reports", "secret", "HM3", true }, Fields(credentials));
         }
 
         [Fact]
@@ -109,12 +114,12 @@ namespace MinoTia.RS.Tests
             WithConfiguration(client =>
             {
                 UPD credentials = client.GetReportingServerCredentials();
-                Assert.Equal(new object[] { "reports", "secret", null, false }, new object[] { credentials.User, credentials.Password, credentials.Domain, credentials.HasDomain });
+                Assert.Equal(new object[] { "reports", "secret", null, false }, Fields(credentials));
             }, "HM3\\reports|secret", "reports|secret");
             WithConfiguration(client =>
             {
                 UPD credentials = client.GetReportingServerCredentials();
-                Assert.Equal(new object[] { "reports", "secret", "HM3", true }, new object[] { credentials.User, credentials.Password, credentials.Domain, credentials.HasDomain });
+                Assert.Equal(new object[] { "reports", "secret", "HM3", true }, Fields(credentials));
             }, "HM3\\reports|secret", "reports|secret|HM3");
         }
 
