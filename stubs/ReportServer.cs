@@ -31,11 +31,11 @@ namespace Stubs
         {
             foreach (string child in Directory.GetDirectories(folder))
             {
-                string childPath = path + "/" + Path.GetFileName(child);
-                items.Add(Item(Path.GetFileName(child), childPath, "Folder"));
+                string name = Path.GetFileName(child);
+                items.Add(Item(name, path + "/" + name, "Folder"));
                 if (recursive)
                 {
-                    List(child, childPath, true, items);
+                    List(child, path + "/" + name, true, items);
                 }
             }
             foreach (string report in Directory.GetFiles(folder, "*.rdl"))
