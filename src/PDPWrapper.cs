@@ -35,6 +35,11 @@ namespace MinoTia.RS.ServiceImplementation
         /// </summary>
         private static CustomClientChannel<IAuthorizationService> _clientAutorizare;
 
+        /// <summary>
+        /// Guards the check and the replacement of the authorization client
+        /// </summary>
+        private static readonly object _initLock = new object();
+
         #endregion
 
         #region Private Methods
@@ -223,7 +228,14 @@ namespace MinoTia.RS.ServiceImplementation
                 }
                 finally
                 {
-                    ((IClientChannel)proxy).Close();
+                    if (((IClientChannel)proxy).State == CommunicationState.Faulted)
+                    {
+                        ((IClientChannel)proxy).Abort();
+                    }
+                    else
+                    {
+                        ((IClientChannel)proxy).Close();
+                    }
                 }
             }
             catch (EndpointNotFoundException e)
@@ -264,16 +276,19 @@ namespace MinoTia.RS.ServiceImplementation
 
             try
             {
-                if (_clientAutorizare == null || _clientAutorizare.State == CommunicationState.Faulted)
+                lock (_initLock)
                 {
-                    #region Authorization
+                    if (_clientAutorizare == null || _clientAutorizare.State == CommunicationState.Faulted)
+                    {
+                        #region Authorization
 
-                    string filepath = Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration().FilePath;
+                        string filepath = Minotia.Configuration.ConfigurationManager.GetCurrentServiceConfiguration().FilePath;
 
 
-                    _clientAutorizare = new CustomClientChannel<IAuthorizationService>(filepath);
+                        _clientAutorizare = new CustomClientChannel<IAuthorizationService>(filepath);
 
-                    #endregion
+                        #endregion
+                    }
                 }
             }
             finally

@@ -333,6 +333,11 @@ namespace MinoTia.RS.ServiceImplementation
                     pks = String.Empty;
                 }
 
+                if (domain == null)
+                {
+                    domain = String.Empty;
+                }
+
                 return SetContextInfo(pks, domain, isSuperUser);
             }
             finally

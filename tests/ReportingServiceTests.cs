@@ -145,6 +145,7 @@ namespace MinoTia.RS.Tests
 
             Assert.Equal("0x0001" + domain + "000C0007", Call(client => client.GetContextInfo(), 8090, "CurrentDomain", "dom", "SuperUser", "1", "PKs", "12,7"));
             Assert.Equal("0x0000" + domain + "000C0007", Call(client => client.GetContextInfo(), 8090, "CurrentDomain", "dom", "PKs", "12,7"));
+            Assert.Equal("0x0000" + String.Concat(Enumerable.Repeat("20", 26)) + "000C", Call(client => client.GetContextInfo(), 8090, "PKs", "12"));
         }
 
         [Fact]
