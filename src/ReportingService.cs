@@ -241,7 +241,7 @@ namespace MinoTia.RS.ServiceImplementation
                 try
                 {
                     // credentials are valid, proxy uses them
-                    UPD credentials = (this as IReportingService).GetReportingServerCredentials();
+                    UPD credentials = GetReportingServerCredentials();
 
                     _serviceProxy.Credentials = (credentials.HasDomain) ?
                                                 new System.Net.NetworkCredential(credentials.User, credentials.Password, credentials.Domain) :
